@@ -1,0 +1,7 @@
+namespace Privedor.Guard.Core;
+/// <summary>
+/// OfflineGrace, NoSeatAvailable and Unreachable describe why a license check could not be
+/// confirmed, separately from Expired or Invalid.
+/// </summary>
+public enum LicenseState { Trial, Validated, Licensed, OfflineGrace, NoSeatAvailable, Expired, Invalid, Unreachable }
+public enum HttpTraversalDisposition { None, Contextual, HighConfidence }
