@@ -19,4 +19,8 @@ public sealed record CustomMonitorSuggestion(
     string Category,
     string Message,
     IReadOnlyList<CustomMonitorIpCandidate> IpCandidates,
-    string? RecommendedSourceIp);
+    string? RecommendedSourceIp)
+{
+    public CustomMonitorSuggestion(string? matchRegex, string? sourceIpRegex, string? usernameRegex, string category, string message)
+        : this(matchRegex, sourceIpRegex, usernameRegex, category, message, [], null) { }
+}

@@ -3,8 +3,11 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Privedor.Guard.Core;
+using Privedor.Guard.Collectors.Windows;
 
 namespace Privedor.Guard.Collectors.Linux;
+
+internal sealed record CommandResult(int ExitCode, string Output, string Error);
 
 internal static class CommandRunner
 {

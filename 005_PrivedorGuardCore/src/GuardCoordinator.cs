@@ -107,7 +107,7 @@ public sealed class GuardCoordinator
                 .Where(x => x.Length == 2)
                 .ToHashSet(StringComparer.Ordinal);
             var countryListed = country is not null && configuredCountries.Contains(country);
-            var allowListMode = string.Equals(geo.Mode, "AllowList", StringComparison.OrdinalIgnoreCase);
+            var allowListMode = string.Equals(geo.Mode, "AllowListOnly", StringComparison.OrdinalIgnoreCase);
             var geographicViolation = geo.Enabled && country is not null &&
                 (allowListMode ? !countryListed : countryListed);
             var torViolation = geo.BlockTorExitNodes && aggressorDetails.IsTor == true;

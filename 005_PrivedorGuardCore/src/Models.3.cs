@@ -25,6 +25,29 @@ public sealed class CustomMonitorDefinition
     public string Sample { get; set; } = "";
     public bool StartAtEnd { get; set; } = true;
     public bool LogRecursive { get; set; }
+    public string CatalogId { get; set; } = "";
+    public string Version { get; set; } = "";
+    public string Publisher { get; set; } = "Local";
+    public string TrustLevel { get; set; } = "Local";
+    public string ManagedBy { get; set; } = "Local";
+    public string Language { get; set; } = "*";
+    public List<CustomMonitorLanguageVariant> LanguageVariants { get; set; } = new();
+    public List<CustomMonitorEventClass> EventClasses { get; set; } = new();
+    public string SuccessMatchRegex { get; set; } = "";
+    public List<int> SuccessEventIds { get; set; } = new();
+    public string SuccessCategory { get; set; } = "authentication_success";
+    public string SuccessSeverity { get; set; } = "Informational";
+    public bool SuccessEmailOnTrigger { get; set; }
+    public bool EmailOnTrigger { get; set; }
+    public int EmailCooldownMinutes { get; set; } = 60;
+    public string NotificationMode { get; set; } = "Inherit";
+    public List<string> NotificationRecipients { get; set; } = new();
+    public bool EscalateGlobalOnBlock { get; set; } = true;
+    public bool OverrideGlobalPolicy { get; set; }
+    public int? BlockThresholdOverride { get; set; }
+    public int? WindowMinutesOverride { get; set; }
+    public int? BlockMinutesOverride { get; set; }
+    public bool? AlertOnBlockOverride { get; set; }
 }
 
 public sealed class CollectorOptions

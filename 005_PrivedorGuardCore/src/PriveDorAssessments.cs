@@ -19,9 +19,12 @@ public enum AssessmentRunStatus
 /// </summary>
 public enum EvidenceSeverity
 {
+    None,
     Informational,
     Low,
+    Warning,
     Medium,
+    Suspicious,
     High,
     Critical
 }
