@@ -639,7 +639,7 @@ app.MapGet("/api/v1/admin/news-status", async (HttpRequest http, DatacenterStore
 });
 app.MapGet("/api/v1/admin/agents/{agentId:guid}/policy", (Guid agentId, HttpRequest http, DatacenterStore db) =>
     AuthenticateAdmin(http, db)
-        ? Results.Ok(new { isCustom = !db.HasOverride(agentId), policy = db.GetPolicy(agentId) })
+        ? Results.Ok(new { isCustom = db.HasOverride(agentId), policy = db.GetPolicy(agentId) })
         : Results.Unauthorized());
 app.MapPut("/api/v1/admin/agents/{agentId:guid}/policy", (Guid agentId, GuardPolicy policy, HttpRequest http, DatacenterStore db) =>
     AuthenticateAdmin(http, db)
