@@ -250,7 +250,7 @@ public sealed class IisRdWebCollector : ISecurityCollector, IAsyncDisposable
         _failures.RemoveAll(x => x.Timestamp < cutoff);
         foreach (WindowsEventRecord failure in _failures.ToArray())
         {
-            IisEntry? match = _web.Where(x => !x.Used && ((x.Method == "POST" && x.Path.EndsWith("/login.aspx", StringComparison.OrdinalIgnoreCase)) || x.Method == "ASP.NET-1309") && Math.Abs((x.Time - failure.Timestamp).TotalSeconds) <= 4)
+            IisEntry? match = _web.Where(x => !x.Used && ((x.Method == "POST" && x.Path.Split('?')[0].EndsWith("/login.aspx", StringComparison.OrdinalIgnoreCase)) || x.Method == "ASP.NET-1309") && Math.Abs((x.Time - failure.Timestamp).TotalSeconds) <= 4)
                 .OrderByDescending(x => x.Method == "POST").ThenBy(x => Math.Abs((x.Time - failure.Timestamp).TotalMilliseconds)).FirstOrDefault();
             if (match is null) continue;
             match.Used = true; _failures.Remove(failure);
