@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Builds the whole solution and runs every test: the net10.0 test projects with dotnet test, and the
+# Control Center's net48 test under Mono with Xvfb.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+dotnet build PrivedorGuard.sln
+dotnet test PrivedorGuard.sln --no-build
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+timeout 300 xvfb-run -a mono "$runner" tests/Privedor.Guard.ControlCenter.Tests/bin/Debug/net48/Privedor.Guard.ControlCenter.Tests.dll
