@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -34,13 +35,12 @@ public sealed class DatacenterSecretProtector
         RandomNumberGenerator.Fill(nonce);
         using var aes = new AesGcm(_key, TagSize);
         aes.Encrypt(nonce, data, output.AsSpan(NonceSize + TagSize), output.AsSpan(NonceSize, TagSize));
-        return Convert.ToBase64String(output).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return Base64Url.EncodeToString(output);
     }
 
     public string Unprotect(string protectedText)
     {
-        var text = protectedText.Replace('-', '+').Replace('_', '/');
-        var input = Convert.FromBase64String(text.PadRight(text.Length + (4 - text.Length % 4) % 4, '='));
+        var input = Base64Url.DecodeFromChars(protectedText);
         if (input.Length < NonceSize + TagSize) throw new CryptographicException("The protected value is too short.");
         var plaintext = new byte[input.Length - NonceSize - TagSize];
         using var aes = new AesGcm(_key, TagSize);

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -145,11 +146,11 @@ public sealed class DatacenterStore
     /// </summary>
     public void Heartbeat(HeartbeatRequest request)
     {
-        var policy = GetPolicy(request.AgentId);
         Mutate(s =>
         {
             var agent = s.Agents.FirstOrDefault(x => x.AgentId == request.AgentId)
                 ?? throw new KeyNotFoundException("Agent not found.");
+            var policy = s.AgentPolicies.GetValueOrDefault(agent.AgentId) ?? s.Policy;
             agent.LastSeenAt = DateTimeOffset.UtcNow;
             if (!string.IsNullOrWhiteSpace(request.GuardVersion)) agent.GuardVersion = request.GuardVersion;
             agent.AppliedPolicyRevision = request.AppliedPolicyRevision;
@@ -237,7 +238,7 @@ public sealed class DatacenterStore
         if (action.Contains("block", StringComparison.OrdinalIgnoreCase) && !IpPolicy.IsValid(value))
             throw new ArgumentException("A valid IP address is required.");
         var command = new AgentCommand(Guid.NewGuid(), agentId, action.Trim(),
-            IpPolicy.IsValid(value) ? IpPolicy.Normalize(value) : value?.Trim() ?? "", reason, DateTimeOffset.UtcNow);
+            IpPolicy.Normalize(value), reason, DateTimeOffset.UtcNow);
         Mutate(s => s.Commands.Add(command));
         return command;
     }
@@ -268,7 +269,8 @@ public sealed class DatacenterStore
     public bool RemoveSharedPermanentBlock(string ip)
     {
         var found = false;
-        Mutate(s => found = s.SharedBlacklist.RemoveAll(x => x.IpAddress == IpPolicy.Normalize(ip)) > 0 && Touch(s));
+        var address = IpPolicy.Normalize(ip);
+        Mutate(s => found = s.SharedBlacklist.RemoveAll(x => x.IpAddress == address) > 0 && Touch(s));
         return found;
     }
 
@@ -286,7 +288,8 @@ public sealed class DatacenterStore
     public bool RemoveSharedSafeAddress(string ip)
     {
         var found = false;
-        Mutate(s => found = s.SharedSafeList.RemoveAll(x => x.IpAddress == IpPolicy.Normalize(ip)) > 0 && Touch(s));
+        var address = IpPolicy.Normalize(ip);
+        Mutate(s => found = s.SharedSafeList.RemoveAll(x => x.IpAddress == address) > 0 && Touch(s));
         return found;
     }
 
@@ -421,9 +424,7 @@ public sealed class DatacenterStore
     private static T Clone<T>(T value) =>
         JsonSerializer.Deserialize<T>(JsonSerializer.SerializeToUtf8Bytes(value, JsonOptions), JsonOptions)!;
 
-    private static string NewSecret() => Base64Url(RandomNumberGenerator.GetBytes(32));
-
-    private static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string NewSecret() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 
     private static string Hash(string secret) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(secret)));
 

@@ -11,4 +11,4 @@ public enum HttpTraversalDisposition { None, Contextual, HighConfidence }
 /// </summary>
 public sealed record LicenseSnapshot(LicenseState State, string Message, DateTimeOffset CheckedAt);
 
-public enum GuardNotificationType { BlockCreated, BlockReleased, EarlyWarning }
+public enum GuardNotificationType { BlockCreated }

@@ -89,7 +89,8 @@ Console.WriteLine("Guard service started.");
 
 // Maintenance runs once a minute until the host is asked to stop; the seat is renewed every
 // RenewMinutes.
-var seatRenewal = DateTimeOffset.UtcNow.AddMinutes(Math.Max(1, options.Licensing.RenewMinutes));
+var renewEvery = TimeSpan.FromMinutes(Math.Max(1, options.Licensing.RenewMinutes));
+var seatRenewal = DateTimeOffset.UtcNow + renewEvery;
 try
 {
     while (true)
@@ -103,7 +104,7 @@ try
             if (DateTimeOffset.UtcNow >= seatRenewal)
             {
                 await license.EnsureSeatAsync(stopping);
-                seatRenewal = DateTimeOffset.UtcNow.AddMinutes(Math.Max(1, options.Licensing.RenewMinutes));
+                seatRenewal = DateTimeOffset.UtcNow + renewEvery;
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

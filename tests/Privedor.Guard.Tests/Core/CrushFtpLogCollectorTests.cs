@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Privedor.Guard.Core;
+using Privedor.Guard.Tests.Collectors;
 
 namespace Privedor.Guard.Tests.Core;
 
@@ -7,13 +8,6 @@ public sealed class CrushFtpLogCollectorTests : IDisposable
 {
     readonly string _root = Directory.CreateTempSubdirectory("crushftp-").FullName;
     public void Dispose() => Directory.Delete(_root, true);
-
-    static async Task<SecurityEvidence[]> WaitFor(ConcurrentQueue<SecurityEvidence> seen, int count)
-    {
-        for (var i = 0; i < 100 && seen.Count < count; i++) await Task.Delay(100);
-        await Task.Delay(300); // let a stray extra event arrive before counting
-        return seen.ToArray();
-    }
 
     [Fact]
     public async Task Session_logs_raise_auth_failure_and_web_probe_evidence()
@@ -43,7 +37,7 @@ public sealed class CrushFtpLogCollectorTests : IDisposable
         collector.EvidenceObserved += e => { seen.Enqueue(e); return Task.CompletedTask; };
 
         await collector.StartAsync(CancellationToken.None);
-        var first = await WaitFor(seen, 5);
+        var first = await Kit.Seen(seen, 5);
 
         Assert.Equal(5, first.Length);
         Assert.All(first, e => Assert.Equal("crushftp-failed-auth", e.Collector));
@@ -57,7 +51,7 @@ public sealed class CrushFtpLogCollectorTests : IDisposable
 
         // The collector keeps tailing: an appended failure in the same session is picked up.
         File.AppendAllLines(ftp, ["READ: *USER backup*", "WROTE: *530 Access denied*", "WROTE: *530 Login incorrect.*"]);
-        var all = await WaitFor(seen, 7);
+        var all = await Kit.Seen(seen, 7);
         Assert.Equal(7, all.Length);
         Assert.All(all[5..], e => Assert.Equal(("backup", "203.0.113.86", "17"), (e.Username, e.SourceIp, e.Attributes["SessionId"])));
         Assert.True(collector.IsRunning);
@@ -75,11 +69,11 @@ public sealed class CrushFtpLogCollectorTests : IDisposable
         await using var collector = new CrushFtpLogCollector(options);
         collector.EvidenceObserved += e => { seen.Enqueue(e); return Task.CompletedTask; };
         await collector.StartAsync(CancellationToken.None);
-        for (var i = 0; i < 50 && collector.ActiveFiles.Count == 0; i++) await Task.Delay(100);
+        await Kit.Until(() => collector.ActiveFiles.Count > 0, 5);
         await Task.Delay(500);
 
         File.AppendAllLines(file, ["Accepting connection from: 203.0.113.91:1001", "READ: *USER b*", "WROTE: *530 Login incorrect.*"]);
-        var tail = await WaitFor(seen, 1);
+        var tail = await Kit.Seen(seen, 1);
 
         Assert.Equal([file], collector.ActiveFiles);
         Assert.Equal(("203.0.113.91", "b"), (Assert.Single(tail).SourceIp, tail[0].Username));
