@@ -15,6 +15,7 @@ public static class HttpTraversalClassifier
         // "..;" is read as ".." by servlet containers, so the matrix parameter does not hide it.
         if (normalized.NormalizedPath.Split('/').Any(segment => segment.Split(';')[0] == ".."))
             return new HttpTraversalFinding(HttpTraversalDisposition.HighConfidence, "The request path climbs above its folder with a '..' segment.", null, normalized.RawPath);
+        HttpTraversalFinding? contextual = null;
         foreach (var parameter in normalized.QueryParameters)
         {
             var value = parameter.Value.Replace('\\', '/');
@@ -24,10 +25,10 @@ public static class HttpTraversalClassifier
             // relative step such as "?return=../home" may be an application's own link.
             var highConfidence = lower.Contains("../../") || SensitiveTargets.Any(lower.Contains)
                 || normalized.Signals.Contains("double-encoded-metacharacter") || normalized.Signals.Contains("encoded-null");
-            return highConfidence
-                ? new HttpTraversalFinding(HttpTraversalDisposition.HighConfidence, $"Parameter '{parameter.Name}' climbs out of its folder.", parameter.Name, parameter.Value)
-                : new HttpTraversalFinding(HttpTraversalDisposition.Contextual, $"Parameter '{parameter.Name}' holds a relative parent path.", parameter.Name, parameter.Value);
+            if (highConfidence)
+                return new HttpTraversalFinding(HttpTraversalDisposition.HighConfidence, $"Parameter '{parameter.Name}' climbs out of its folder.", parameter.Name, parameter.Value);
+            contextual ??= new HttpTraversalFinding(HttpTraversalDisposition.Contextual, $"Parameter '{parameter.Name}' holds a relative parent path.", parameter.Name, parameter.Value);
         }
-        return new HttpTraversalFinding(HttpTraversalDisposition.None, "No path traversal found.");
+        return contextual ?? new HttpTraversalFinding(HttpTraversalDisposition.None, "No path traversal found.");
     }
 }

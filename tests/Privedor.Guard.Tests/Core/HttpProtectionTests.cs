@@ -73,6 +73,7 @@ public class HttpProtectionTests
     [InlineData("/dl?f=../config%00.png", HttpTraversalDisposition.HighConfidence, "f")]
     [InlineData("/dl?f=%252e%252e/secret", HttpTraversalDisposition.HighConfidence, "f")]
     [InlineData("/a/..%2fb", HttpTraversalDisposition.HighConfidence, null)]
+    [InlineData("/index.php?return=../home&file=../../../../etc/passwd", HttpTraversalDisposition.HighConfidence, "file")]
     [InlineData("/a/b..c/d?x=..", HttpTraversalDisposition.None, null)]
     public void Traversal_classifier_reads_path_and_parameters(string target, HttpTraversalDisposition disposition, string? parameter)
     {
