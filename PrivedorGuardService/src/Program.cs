@@ -40,7 +40,7 @@ var correlation = new CorrelationEngine(options);
 IBlockProvider blockProvider = OperatingSystem.IsWindows()
     ? new WindowsFirewallBlockProvider()
     : new NoOpBlockProvider();
-var intelligence = new ReverseDnsIntelligenceProvider(options);
+var intelligence = new IpIntelligenceProvider(options);
 var postProcessor = new PostDecisionProcessor(store, intelligence);
 var license = new CentralLicenseService(options.Licensing);
 var coordinator = new GuardCoordinator(

@@ -25,6 +25,7 @@ public sealed class GuardServiceTests
         File.WriteAllText(config, JsonSerializer.Serialize(new
         {
             EnableReverseDns = false,
+            TorIntelligence = new { Enabled = false },
             Licensing = new { ApiBaseUrl = $"http://127.0.0.1:{licencePort}" },
             IisProtection = new
             {
