@@ -13,6 +13,9 @@ public sealed class PostDecisionProcessor(IGuardStore store, IIpIntelligenceProv
 
     public void Queue(GuardEvent item) => _queue.Writer.TryWrite(item);
 
+    /// <summary>Closes the queue: <see cref="RunAsync"/> returns once what it holds is done.</summary>
+    public void Complete() => _queue.Writer.TryComplete();
+
     public async Task RunAsync(CancellationToken cancellationToken)
     {
         await foreach (var item in _queue.Reader.ReadAllAsync(cancellationToken))

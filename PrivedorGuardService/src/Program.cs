@@ -45,7 +45,8 @@ var postProcessor = new PostDecisionProcessor(store, intelligence);
 var license = new CentralLicenseService(options.Licensing);
 var coordinator = new GuardCoordinator(
     options, correlation, store, blockProvider, postProcessor, intelligence, license);
-var enrichment = postProcessor.RunAsync(stopping);
+using var enrichmentStop = new CancellationTokenSource();
+var enrichment = postProcessor.RunAsync(enrichmentStop.Token);
 Console.WriteLine("Licence: " + (await license.EnsureSeatAsync(stopping)).Message);
 
 // Enforcement is rebuilt from the stored decisions before any collector can add new ones.
@@ -116,8 +117,8 @@ try
 }
 catch (OperationCanceledException) when (stopping.IsCancellationRequested) { }
 
-// Orderly stop: collectors first, so no new decision follows; then the enrichment queue, then a
-// checkpoint that leaves the journal empty.
+// Orderly stop: collectors first, so no new decision follows; then the enrichment queue is closed
+// and drained (for at most 15 seconds), then a checkpoint that leaves the journal empty.
 Console.WriteLine("Guard service stopping.");
 using (var stopTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(15)))
     foreach (var collector in collectors)
@@ -125,6 +126,8 @@ using (var stopTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(15)))
         await collector.StopAsync(stopTimeout.Token);
         await collector.DisposeAsync();
     }
+postProcessor.Complete();
+enrichmentStop.CancelAfter(TimeSpan.FromSeconds(15));
 try { await enrichment; } catch (OperationCanceledException) { }
 store.Checkpoint();
 await host.StopAsync();
