@@ -76,6 +76,7 @@ public sealed class CrushFtpLogCollector : ISecurityCollector, IAsyncDisposable
     {
         // Starting twice is a no-op while the loop is still running.
         if (!Enabled || IsRunning) return Task.CompletedTask;
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         _loop = Task.Run(() => LoopAsync(_cts.Token), _cts.Token);
         return Task.CompletedTask;
@@ -268,7 +269,12 @@ public sealed class CrushFtpLogCollector : ISecurityCollector, IAsyncDisposable
                 _offsets[file] = 0;
             }
 
-            using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            FileStream stream;
+            // A session log deleted or made unreadable since discovery is skipped, so the files
+            // after it are still read in this pass.
+            try { stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }
+            using var openStream = stream;
             // A file shorter than the saved offset was truncated or replaced, so it is reread from
             // the start instead of seeking past its end.
             if (stream.Length < offset) offset = 0;
@@ -280,6 +286,13 @@ public sealed class CrushFtpLogCollector : ISecurityCollector, IAsyncDisposable
             {
                 var line = await reader.ReadLineAsync(ct);
                 if (line is null) break;
+                // A last line without its line break is still being written; the offset stays at
+                // its start so the next pass reads it whole.
+                if (reader.EndOfStream && stream.Seek(-1, SeekOrigin.Current) >= 0 && stream.ReadByte() is not ('\n' or '\r'))
+                {
+                    stream.Position -= reader.CurrentEncoding.GetByteCount(line);
+                    break;
+                }
                 foreach (var ev in ParseLine(file, line))
                 {
                     LastEventAt = ev.Timestamp;
@@ -288,7 +301,8 @@ public sealed class CrushFtpLogCollector : ISecurityCollector, IAsyncDisposable
                 }
             }
             // Position is the FileStream's, which runs ahead of the last parsed line by whatever
-            // the reader buffered; when a read ends at end of stream this is the file length.
+            // the reader buffered; when a read ends at end of stream this is the file length, or
+            // the start of an unfinished last line.
             _offsets[file] = stream.Position;
         }
     }

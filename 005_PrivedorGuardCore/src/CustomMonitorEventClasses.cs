@@ -72,12 +72,13 @@ public static class CustomMonitorEventClasses
     }
 
     /// <summary>
-    /// Key lookup ignores case so alias keys spelled differently are still found rather than
-    /// duplicated.
+    /// Key lookup ignores case and accepts the long spelling ("authentication_" + key), so alias
+    /// keys spelled differently are still found rather than duplicated.
     /// </summary>
     static void UpsertAlias(CustomMonitorDefinition m, string key, string regex, List<int>? ids, string category, string severity, bool email, string legacySample)
     {
-        var c = m.EventClasses!.FirstOrDefault(x => string.Equals(x.Key, key, StringComparison.OrdinalIgnoreCase));
+        var c = m.EventClasses!.FirstOrDefault(x => string.Equals(x.Key, key, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(x.Key, "authentication_" + key, StringComparison.OrdinalIgnoreCase));
         if (c == null)
         {
             c = new CustomMonitorEventClass { Key = key };

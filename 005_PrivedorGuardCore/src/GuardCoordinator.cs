@@ -250,7 +250,7 @@ public sealed class GuardCoordinator
         if (!IpPolicy.IsValid(ip)) throw new ArgumentException("Invalid IP address.");
         await _blockProvider.UnblockAsync(ip, cancellationToken);
         if (_store.GetBlocks(false).FirstOrDefault(x => string.Equals(x.IpAddress, ip, StringComparison.OrdinalIgnoreCase)) is { } stored) _store.UpsertBlock(stored with { Active = false });
-        if (clearOffenderHistory ?? _options.RepeatOffender.ClearHistoryOnManualUnblock)
+        if (clearOffenderHistory ?? (_options.RepeatOffender ?? new RepeatOffenderOptions()).ClearHistoryOnManualUnblock)
             _store.ClearOffender(ip);
     }
 
@@ -314,7 +314,14 @@ public sealed class GuardCoordinator
     {
         foreach (var block in _store.GetBlocks(true).Where(x => IpPolicy.IsAllowed(x.IpAddress, _options.AllowList) || IsSafeListed(x.IpAddress)))
         {
-            await ManualUnblockAsync(block.IpAddress, false, cancellationToken);
+            try
+            {
+                await ManualUnblockAsync(block.IpAddress, false, cancellationToken);
+            }
+            catch
+            {
+                // A later maintenance pass can retry the address; the other addresses are still released.
+            }
         }
     }
 

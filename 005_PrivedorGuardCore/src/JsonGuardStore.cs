@@ -156,8 +156,8 @@ public sealed class JsonGuardStore : IGuardStore, IDisposable
             // The three removals are summed instead of joined with ||, so all three always run.
             // Pruned records are not journaled; the checkpoint writes them out directly.
             if (_state.Blocks.RemoveAll(x => !x.Active && (x.ExpiresAt ?? x.CreatedAt) < now.AddDays(-90)) +
-                _state.Offenders.RemoveAll(x => x.LastBlockedAt < now.AddDays(-Math.Max(1, options.RepeatOffender.LookbackDays)) &&
-                    !_state.Blocks.Any(b => b.Active && b.IpAddress == x.IpAddress)) +
+                _state.Offenders.RemoveAll(x => x.LastBlockedAt < now.AddDays(-Math.Max(1, (options.RepeatOffender ?? new RepeatOffenderOptions()).LookbackDays)) &&
+                    !_state.Blocks.Any(b => b.Active && string.Equals(b.IpAddress, x.IpAddress, StringComparison.OrdinalIgnoreCase))) +
                 _state.LearnedSafe.RemoveAll(x => !x.Trusted && x.LastSeenAt < now.AddDays(-Math.Max(1, options.SafeList.MaxAgeDays))) > 0)
             { _dirty = true; Checkpoint(); }
         }
@@ -290,24 +290,22 @@ public sealed class JsonGuardStore : IGuardStore, IDisposable
                         break;
                     case "block":
                         var block = JsonSerializer.Deserialize<GuardBlock>(value)!;
-                        // Replay matches the address case-sensitively, while UpsertBlock matches
-                        // case-insensitively. Addresses that differ only by case can therefore end
-                        // up with different rows after recovery.
-                        _state.Blocks.RemoveAll(b => b.IpAddress == block.IpAddress);
+                        // Replay matches addresses case-insensitively, as the live upserts do.
+                        _state.Blocks.RemoveAll(b => string.Equals(b.IpAddress, block.IpAddress, StringComparison.OrdinalIgnoreCase));
                         _state.Blocks.Add(block);
                         break;
                     case "offender":
                         var offender = JsonSerializer.Deserialize<GuardOffender>(value)!;
-                        _state.Offenders.RemoveAll(o => o.IpAddress == offender.IpAddress);
+                        _state.Offenders.RemoveAll(o => string.Equals(o.IpAddress, offender.IpAddress, StringComparison.OrdinalIgnoreCase));
                         _state.Offenders.Add(offender);
                         break;
                     case "safe":
                         var safe = JsonSerializer.Deserialize<LearnedSafeEntry>(value)!;
-                        _state.LearnedSafe.RemoveAll(e => e.IpAddress == safe.IpAddress && e.Source == safe.Source);
+                        _state.LearnedSafe.RemoveAll(e => string.Equals(e.IpAddress, safe.IpAddress, StringComparison.OrdinalIgnoreCase) && string.Equals(e.Source, safe.Source, StringComparison.OrdinalIgnoreCase));
                         _state.LearnedSafe.Add(safe);
                         break;
                     case "offender_clear":
-                        _state.Offenders.RemoveAll(o => o.IpAddress == value.GetString());
+                        _state.Offenders.RemoveAll(o => string.Equals(o.IpAddress, value.GetString(), StringComparison.OrdinalIgnoreCase));
                         break;
                     default:
                         throw new InvalidDataException("Unknown Guard journal operation.");

@@ -189,11 +189,15 @@ public static class MonitorCatalogClient
         // Work on a copy so the local monitor keeps its samples, id and settings after it is
         // shared.
         var monitor = CustomMonitorLocalization.Clone(source);
-        // Sample log text and per-class samples are cleared before upload so that captured log
-        // lines are never sent with the rule.
+        // Sample log text, per-class samples, notification recipients and local log paths are
+        // cleared before upload so that captured log lines, addresses and paths are never sent
+        // with the rule.
         monitor.Sample = "";
         foreach (var evt in monitor.EventClasses ?? new())
             evt.Samples = new();
+        monitor.NotificationRecipients = new();
+        monitor.LogFilePath = "";
+        monitor.LogDirectory = "";
         // The submitted rule is marked disabled, community-level and review-managed, with a fixed
         // id and no catalog id, so it carries none of the local install's identity.
         monitor.Enabled = false;

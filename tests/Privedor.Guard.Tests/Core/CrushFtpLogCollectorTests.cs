@@ -59,6 +59,31 @@ public sealed class CrushFtpLogCollectorTests : IDisposable
     }
 
     [Fact]
+    public async Task A_session_log_deleted_after_discovery_does_not_hold_up_the_logs_after_it()
+    {
+        var day = Directory.CreateDirectory(Path.Combine(_root, "20250102")).FullName;
+        var gone = Path.Combine(day, "session_FTP_1.log");
+        var kept = Path.Combine(day, "session_FTP_2.log");
+        File.WriteAllText(gone, "");
+        File.WriteAllText(kept, "");
+        var options = new GuardOptions();
+        options.Collectors.CrushFtpLogRoots = [_root];
+        var seen = new ConcurrentQueue<SecurityEvidence>();
+        await using var collector = new CrushFtpLogCollector(options);
+        collector.EvidenceObserved += e => { seen.Enqueue(e); return Task.CompletedTask; };
+        await collector.StartAsync(CancellationToken.None);
+        await Kit.Until(() => collector.ActiveFiles.Count == 2, 5);
+        await Task.Delay(500);
+
+        File.Delete(gone);
+        File.AppendAllLines(kept, ["Accepting connection from: 203.0.113.92:1000", "READ: *USER c*", "WROTE: *530 Login incorrect.*"]);
+
+        // Well before the next discovery (20 s), which would drop the deleted file.
+        Assert.True(await Kit.Until(() => !seen.IsEmpty, 8));
+        Assert.Equal("203.0.113.92", Assert.Single(seen).SourceIp);
+    }
+
+    [Fact]
     public async Task Existing_lines_are_skipped_without_replay()
     {
         var file = Path.Combine(_root, "session_FTP_5.log");

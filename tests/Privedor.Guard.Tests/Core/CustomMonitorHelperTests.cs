@@ -30,6 +30,15 @@ public class CustomMonitorHelperTests
         Assert.Equal(("authentication_success", "Informational"), (m.EventClasses[1].Category, m.EventClasses[1].Severity));
     }
 
+    [Fact]
+    public void Normalize_keeps_a_class_under_its_long_key_without_a_short_twin()
+    {
+        var m = new CustomMonitorDefinition { EventClasses = [new() { Key = "authentication_failure", MatchRegex = "denied" }, new() { Key = "Authentication_Success", MatchRegex = "accepted" }] };
+        CustomMonitorEventClasses.Normalize(m);
+        Assert.Equal(["authentication_failure", "authentication_success"], m.EventClasses.Select(c => c.Key));
+        Assert.Equal(("denied", "accepted"), (m.MatchRegex, m.SuccessMatchRegex));
+    }
+
     static CustomMonitorDefinition Localized(params string[] languages) => new()
     {
         Name = "Base", MatchRegex = "base", UsernameRegex = "user=(?<user>\\S+)",
