@@ -159,7 +159,8 @@ app.Use(async (context, next) =>
         }
         catch
         {
-            context.Response.Cookies.Delete("__Host-PrivedorAdmin");
+            context.Response.Cookies.Delete("__Host-PrivedorAdmin",
+                new CookieOptions { Secure = true, HttpOnly = true, SameSite = SameSiteMode.Strict, Path = "/" });
         }
     }
     context.Response.Headers["X-Content-Type-Options"] = "nosniff";
