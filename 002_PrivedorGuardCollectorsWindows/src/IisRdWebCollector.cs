@@ -49,6 +49,7 @@ public sealed class IisRdWebCollector : ISecurityCollector, IAsyncDisposable
     public Task StartAsync(CancellationToken cancellationToken)
     {
         if (!Enabled || IsRunning) return Task.CompletedTask;
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         _loop = Task.Run(() => LoopAsync(_cts.Token), _cts.Token);
         return Task.CompletedTask;
@@ -146,7 +147,7 @@ public sealed class IisRdWebCollector : ISecurityCollector, IAsyncDisposable
         foreach (string root in _resolvedRoots.ToArray())
         {
             string[] roots;
-            try { roots = Directory.EnumerateFiles(root, "*.log", SearchOption.AllDirectories).Where(x => File.GetLastWriteTimeUtc(x) > DateTime.UtcNow.AddDays(-2)).ToArray(); } catch { continue; }
+            try { roots = Directory.EnumerateFiles(root, "*.log", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).Where(x => File.GetLastWriteTimeUtc(x) > DateTime.UtcNow.AddDays(-2)).ToArray(); } catch { continue; }
             foreach (string file in roots)
             {
                 files.Add(file);
@@ -180,6 +181,8 @@ public sealed class IisRdWebCollector : ISecurityCollector, IAsyncDisposable
                     if (startupBackfill && offset > 0) await reader.ReadLineAsync(ct);
                     for (string? line; (line = await reader.ReadLineAsync(ct)) is not null;)
                     {
+                        // A last line without its line break is still being written; the cursor stays at its start.
+                        if (reader.EndOfStream && stream.Seek(-1, SeekOrigin.Current) >= 0 && stream.ReadByte() is not ('\n' or '\r')) { stream.Position -= reader.CurrentEncoding.GetByteCount(line); break; }
                         if (line.StartsWith("#Fields:", StringComparison.OrdinalIgnoreCase)) { _fields[file] = line[8..].Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries); continue; }
                         var entry = Parse(file, line);
                         if (entry is null || (startupBackfill && entry.Time < historyCutoff)) continue;
@@ -241,7 +244,7 @@ public sealed class IisRdWebCollector : ISecurityCollector, IAsyncDisposable
     }
 
     private void ReadHeader(string file)
-    { try { foreach (string line in File.ReadLines(file).Take(40)) if (line.StartsWith("#Fields:", StringComparison.OrdinalIgnoreCase)) { _fields[file] = line[8..].Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries); return; } } catch { } }
+    { try { using StreamReader reader = new(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)); for (int i = 0; i < 40 && reader.ReadLine() is string line; i++) if (line.StartsWith("#Fields:", StringComparison.OrdinalIgnoreCase)) { _fields[file] = line[8..].Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries); return; } } catch { } }
 
     private async Task CorrelateAsync()
     {

@@ -160,8 +160,10 @@ public sealed class WindowsFirewallBlockProvider : IBlockProvider, IPreemptiveBl
                                    .Chunk(AddressesPerRule).ToArray();
         if (groups.Length > MaxManagedRulesPerFamily)
             throw new InvalidOperationException("Guard blocklist exceeds the supported Windows Firewall grouped-rule capacity.");
-        _ruleCounts.TryGetValue(family, out int previousCount);
-        int retainCount = Math.Max(previousCount, groups.Length);
+        bool counted = _ruleCounts.TryGetValue(family, out int previousCount);
+        // Before this run has counted the family's rules (a reconcile after a restart), any managed
+        // rule number may be left from the previous run, so all of them are cleared.
+        int retainCount = deleteExisting && !counted ? MaxManagedRulesPerFamily : Math.Max(previousCount, groups.Length);
         for (int i = 0; i < groups.Length; i++)
             ReplaceManagedRule(ManagedRuleName(family, i + 1), string.Join(',', groups[i]));
         for (int i = groups.Length + 1; i <= retainCount; i++)

@@ -24,6 +24,7 @@ public abstract class WindowsSecurityCollectorBase : ISecurityCollector, IAsyncD
     public Task StartAsync(CancellationToken cancellationToken)
     {
         if (!Enabled || IsRunning) return Task.CompletedTask;
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         _loop = Task.Run(() => RunAsync(_cts.Token), _cts.Token);
         return Task.CompletedTask;
