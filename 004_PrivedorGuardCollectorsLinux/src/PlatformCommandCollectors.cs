@@ -23,7 +23,7 @@ internal static class CommandRunner
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
         try { await p.WaitForExitAsync(timeout.Token); }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { try { p.Kill(true); } catch { } throw new TimeoutException($"{file} timed out."); }
+        catch (OperationCanceledException) { try { p.Kill(true); } catch { } if (ct.IsCancellationRequested) throw; throw new TimeoutException($"{file} timed out."); }
         return new CommandResult(p.ExitCode, await output, await error);
     }
 
@@ -59,6 +59,7 @@ public sealed class CustomLogMonitorCollector : ISecurityCollector, IAsyncDispos
         // Calling this again while the loop runs, or while the collector is disabled, does
         // nothing.
         if (!Enabled || IsRunning) return Task.CompletedTask;
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         _loop = Task.Run(() => LoopAsync(_cts.Token), _cts.Token);
         return Task.CompletedTask;
@@ -148,10 +149,17 @@ public sealed class CustomLogMonitorCollector : ISecurityCollector, IAsyncDispos
                 {
                     var line = await reader.ReadLineAsync(ct);
                     if (line is null) break;
+                    // A last line without its line break is still being written; the offset stays
+                    // at its start so the next pass reads it whole.
+                    if (reader.EndOfStream && fs.Seek(-1, SeekOrigin.Current) >= 0 && fs.ReadByte() is not ('\n' or '\r'))
+                    {
+                        fs.Position -= reader.CurrentEncoding.GetByteCount(line);
+                        break;
+                    }
                     await EvaluateAsync(monitor, path, line, DateTimeOffset.Now, ct);
                 }
                 // The reader ran to EndOfStream, so the stream position is the end of the data
-                // consumed. The next pass resumes there.
+                // consumed, or the start of an unfinished last line. The next pass resumes there.
                 _offsets[key] = fs.Position;
             }
             catch (FileNotFoundException) { }
@@ -354,7 +362,7 @@ public sealed class CustomLogMonitorCollector : ISecurityCollector, IAsyncDispos
     /// characters followed by "…".
     /// </summary>
     private static string Truncate(string value, int max) => value.Length <= max ? value : value[..max] + "…";
-    private static CustomMonitorDefinition Clone(CustomMonitorDefinition m) => new() { Id = m.Id, Name = m.Name, Enabled = m.Enabled, SourceType = "LogFile", EventLogName = m.EventLogName, EventIds = [.. m.EventIds ?? []], EventProvider = m.EventProvider, LogFilePath = m.LogFilePath, LogDirectory = m.LogDirectory, LogFilePattern = m.LogFilePattern, LogRecursive = m.LogRecursive, MatchRegex = m.MatchRegex, SourceIpRegex = m.SourceIpRegex, UsernameRegex = m.UsernameRegex, Category = m.Category, Protocol = m.Protocol, Severity = m.Severity, Sample = m.Sample, StartAtEnd = m.StartAtEnd };
+    private static CustomMonitorDefinition Clone(CustomMonitorDefinition m) => new() { Id = m.Id, Name = m.Name, Enabled = m.Enabled, SourceType = m.SourceType, EventLogName = m.EventLogName, EventIds = [.. m.EventIds ?? []], EventProvider = m.EventProvider, LogFilePath = m.LogFilePath, LogDirectory = m.LogDirectory, LogFilePattern = m.LogFilePattern, LogRecursive = m.LogRecursive, MatchRegex = m.MatchRegex, SourceIpRegex = m.SourceIpRegex, UsernameRegex = m.UsernameRegex, Category = m.Category, Protocol = m.Protocol, Severity = m.Severity, Sample = m.Sample, StartAtEnd = m.StartAtEnd };
 
     public async ValueTask DisposeAsync()
     {

@@ -60,7 +60,7 @@ public sealed partial class WebAccessLogCollector
                 if (!Directory.Exists(root)) continue;
                 // Caps the scan at 500 files per root to bound discovery cost on large config
                 // trees.
-                foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).Take(500))
+                foreach (var file in Directory.EnumerateFiles(root, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).Take(500))
                 {
                     IEnumerable<string> lines;
                     try { lines = File.ReadLines(file); } catch { continue; }

@@ -77,6 +77,7 @@ public sealed partial class WebAccessLogCollector : ISecurityCollector, IAsyncDi
     public Task StartAsync(CancellationToken ct)
     {
         if (!Enabled || IsRunning) return Task.CompletedTask;
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // The loop runs on the pool with a token linked to the caller's, so either side can stop
         // it.
@@ -159,7 +160,7 @@ public sealed partial class WebAccessLogCollector : ISecurityCollector, IAsyncDi
         {
             try
             {
-                foreach (var file in Directory.EnumerateFiles(root, "*.log", SearchOption.AllDirectories)
+                foreach (var file in Directory.EnumerateFiles(root, "*.log", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                     .Where(x => File.GetLastWriteTimeUtc(x) > DateTime.UtcNow.AddDays(-2)))
                     tracked.Add(file);
             }
@@ -194,9 +195,17 @@ public sealed partial class WebAccessLogCollector : ISecurityCollector, IAsyncDi
         fs.Seek(offset, SeekOrigin.Begin);
         using var sr = new StreamReader(fs);
         while (await sr.ReadLineAsync(ct) is { } line)
+        {
+            // A last line without its line break is still being written; the offset stays at its
+            // start so the next pass reads it whole.
+            if (sr.EndOfStream && fs.Seek(-1, SeekOrigin.Current) >= 0 && fs.ReadByte() is not ('\n' or '\r'))
+            {
+                fs.Position -= sr.CurrentEncoding.GetByteCount(line);
+                break;
+            }
             await ProcessLineAsync(line, file);
-        // The position after the last line becomes the new offset; a partial trailing line is
-        // consumed now and not reread.
+        }
+        // The position after the last complete line becomes the new offset.
         _offsets[file] = fs.Position;
     }
 

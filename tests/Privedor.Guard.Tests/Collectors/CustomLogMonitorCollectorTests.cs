@@ -50,6 +50,17 @@ public sealed class CustomLogMonitorCollectorTests : IAsyncLifetime
         Assert.Equal(("app", "LogFile", log, "authentication failed"), (alice.Attributes["CustomMonitorId"], alice.Attributes["SourceType"],
             alice.Attributes["LogFile"], alice.Attributes["MatchedText"]));
         Assert.Equal("App login: authentication_failure from 203.0.113.20 (alice)", alice.Summary);
+
+        // A line written in two parts is read once it is whole. Each marker line is read after the app log in
+        // its pass, so the second one means a whole pass has seen the unfinished line.
+        File.AppendAllText(log, "authentication failed user=carol from 203.0.113.");
+        File.AppendAllText(marker, "authentication failed from 192.0.2.2\n");
+        await Kit.Seen(seen, 4);
+        File.AppendAllText(marker, "authentication failed from 192.0.2.3\n");
+        await Kit.Seen(seen, 5);
+        File.AppendAllText(log, "23\n");
+        var carol = Assert.Single(await Kit.Seen(seen, 6), e => e.Username == "carol");
+        Assert.Equal("203.0.113.23", carol.SourceIp);
     }
 
     [Theory]
