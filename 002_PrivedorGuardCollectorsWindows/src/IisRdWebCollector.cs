@@ -182,7 +182,7 @@ public sealed class IisRdWebCollector : ISecurityCollector, IAsyncDisposable
                     for (string? line; (line = await reader.ReadLineAsync(ct)) is not null;)
                     {
                         // A last line without its line break is still being written; the cursor stays at its start.
-                        if (reader.EndOfStream && stream.Seek(-1, SeekOrigin.Current) >= 0 && stream.ReadByte() is not ('\n' or '\r')) { stream.Position -= reader.CurrentEncoding.GetByteCount(line); break; }
+                        if (LogTail.RewindUnfinishedLine(reader, stream, line)) break;
                         if (line.StartsWith("#Fields:", StringComparison.OrdinalIgnoreCase)) { _fields[file] = line[8..].Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries); continue; }
                         var entry = Parse(file, line);
                         if (entry is null || (startupBackfill && entry.Time < historyCutoff)) continue;

@@ -151,11 +151,7 @@ public sealed class CustomLogMonitorCollector : ISecurityCollector, IAsyncDispos
                     if (line is null) break;
                     // A last line without its line break is still being written; the offset stays
                     // at its start so the next pass reads it whole.
-                    if (reader.EndOfStream && fs.Seek(-1, SeekOrigin.Current) >= 0 && fs.ReadByte() is not ('\n' or '\r'))
-                    {
-                        fs.Position -= reader.CurrentEncoding.GetByteCount(line);
-                        break;
-                    }
+                    if (LogTail.RewindUnfinishedLine(reader, fs, line)) break;
                     await EvaluateAsync(monitor, path, line, DateTimeOffset.Now, ct);
                 }
                 // The reader ran to EndOfStream, so the stream position is the end of the data

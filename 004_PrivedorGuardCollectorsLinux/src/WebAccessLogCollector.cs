@@ -198,11 +198,7 @@ public sealed partial class WebAccessLogCollector : ISecurityCollector, IAsyncDi
         {
             // A last line without its line break is still being written; the offset stays at its
             // start so the next pass reads it whole.
-            if (sr.EndOfStream && fs.Seek(-1, SeekOrigin.Current) >= 0 && fs.ReadByte() is not ('\n' or '\r'))
-            {
-                fs.Position -= sr.CurrentEncoding.GetByteCount(line);
-                break;
-            }
+            if (LogTail.RewindUnfinishedLine(sr, fs, line)) break;
             await ProcessLineAsync(line, file);
         }
         // The position after the last complete line becomes the new offset.

@@ -288,11 +288,7 @@ public sealed class CrushFtpLogCollector : ISecurityCollector, IAsyncDisposable
                 if (line is null) break;
                 // A last line without its line break is still being written; the offset stays at
                 // its start so the next pass reads it whole.
-                if (reader.EndOfStream && stream.Seek(-1, SeekOrigin.Current) >= 0 && stream.ReadByte() is not ('\n' or '\r'))
-                {
-                    stream.Position -= reader.CurrentEncoding.GetByteCount(line);
-                    break;
-                }
+                if (LogTail.RewindUnfinishedLine(reader, stream, line)) break;
                 foreach (var ev in ParseLine(file, line))
                 {
                     LastEventAt = ev.Timestamp;
