@@ -66,14 +66,8 @@ public sealed class CrushFtpLogCollectorTests : IDisposable
         var kept = Path.Combine(day, "session_FTP_2.log");
         File.WriteAllText(gone, "");
         File.WriteAllText(kept, "");
-        var options = new GuardOptions();
-        options.Collectors.CrushFtpLogRoots = [_root];
-        var seen = new ConcurrentQueue<SecurityEvidence>();
-        await using var collector = new CrushFtpLogCollector(options);
-        collector.EvidenceObserved += e => { seen.Enqueue(e); return Task.CompletedTask; };
-        await collector.StartAsync(CancellationToken.None);
-        await Kit.Until(() => collector.ActiveFiles.Count == 2, 5);
-        await Task.Delay(500);
+        var (collector, seen) = await StartPastBaseline(_root, 2);
+        await using var running = collector;
 
         File.Delete(gone);
         File.AppendAllLines(kept, ["Accepting connection from: 203.0.113.92:1000", "READ: *USER c*", "WROTE: *530 Login incorrect.*"]);
@@ -88,19 +82,27 @@ public sealed class CrushFtpLogCollectorTests : IDisposable
     {
         var file = Path.Combine(_root, "session_FTP_5.log");
         File.WriteAllLines(file, ["Accepting connection from: 203.0.113.90:1000", "READ: *USER a*", "WROTE: *530 Login incorrect.*"]);
-        var options = new GuardOptions();
-        options.Collectors.CrushFtpLogRoots = [file];
-        var seen = new ConcurrentQueue<SecurityEvidence>();
-        await using var collector = new CrushFtpLogCollector(options);
-        collector.EvidenceObserved += e => { seen.Enqueue(e); return Task.CompletedTask; };
-        await collector.StartAsync(CancellationToken.None);
-        await Kit.Until(() => collector.ActiveFiles.Count > 0, 5);
-        await Task.Delay(500);
+        var (collector, seen) = await StartPastBaseline(file, 1);
+        await using var running = collector;
 
         File.AppendAllLines(file, ["Accepting connection from: 203.0.113.91:1001", "READ: *USER b*", "WROTE: *530 Login incorrect.*"]);
         var tail = await Kit.Seen(seen, 1);
 
         Assert.Equal([file], collector.ActiveFiles);
         Assert.Equal(("203.0.113.91", "b"), (Assert.Single(tail).SourceIp, tail[0].Username));
+    }
+
+    /// <summary>Starts a collector on one root without replay and waits until its first pass has set the baselines.</summary>
+    static async Task<(CrushFtpLogCollector, ConcurrentQueue<SecurityEvidence>)> StartPastBaseline(string root, int files)
+    {
+        var options = new GuardOptions();
+        options.Collectors.CrushFtpLogRoots = [root];
+        var seen = new ConcurrentQueue<SecurityEvidence>();
+        var collector = new CrushFtpLogCollector(options);
+        collector.EvidenceObserved += e => { seen.Enqueue(e); return Task.CompletedTask; };
+        await collector.StartAsync(CancellationToken.None);
+        await Kit.Until(() => collector.ActiveFiles.Count == files, 5);
+        await Task.Delay(500);
+        return (collector, seen);
     }
 }
