@@ -266,23 +266,23 @@ public sealed class CustomLogMonitorCollector : ISecurityCollector, IAsyncDispos
         // Whitespace runs are collapsed to single spaces, so phrases that span line breaks or tabs
         // still match.
         var searchable = Regex.Replace(sample, "\\s+", " ").Trim();
-        var successPhrases = new[]
+        var failurePhrases = new[]
         {
             "Unsuccessful login attempts",
             "unsuccessful login", "Access denied", "authentication failed", "authentication failure", "login failed", "login failure",
             "invalid password", "incorrect password", "bad password", "failed logon", "failed login", "failed authentication",
             "530"
         };
-        var failPhrase = successPhrases.FirstOrDefault(x => searchable.Contains(x, StringComparison.OrdinalIgnoreCase));
-        var eventPhrase = new[]
+        var failurePhrase = failurePhrases.FirstOrDefault(x => searchable.Contains(x, StringComparison.OrdinalIgnoreCase));
+        var successPhrase = new[]
         {
             "successful login", "login successful", "authentication succeeded", "authentication successful",
             "successfully logged in", "logged in successfully", "login accepted", "authentication accepted"
         }.FirstOrDefault(x => searchable.Contains(x, StringComparison.OrdinalIgnoreCase));
-        // When a sample contains phrases from both lists, the phrase from the eventPhrase list
+        // When a sample contains phrases from both lists, the phrase from the success list
         // wins and sets the category.
-        var phrase = eventPhrase ?? failPhrase;
-        var category = eventPhrase is null ? "authentication_failure" : "authentication_success";
+        var phrase = successPhrase ?? failurePhrase;
+        var category = successPhrase is null ? "authentication_failure" : "authentication_success";
         var match = phrase is null ? "" : Regex.Escape(phrase);
         // This suggested pattern only captures dotted IPv4 addresses. IPv6 sources need a pattern
         // written by hand.
@@ -295,7 +295,7 @@ public sealed class CustomLogMonitorCollector : ISecurityCollector, IAsyncDispos
         else if (Regex.IsMatch(searchable, @"Account(?:Name)?\s*[:=]", RegexOptions.IgnoreCase)) username = @"Account(?:Name)?\s*[:=]\s*(?<user>[^\s,;]+)";
         var detected = phrase is null
             ? "No common authentication phrase was detected. Enter a stable matching phrase or regex."
-            : "Detected " + (eventPhrase is null ? "authentication-failure" : "successful-authentication") + " phrase: " + phrase;
+            : "Detected " + (successPhrase is null ? "authentication-failure" : "successful-authentication") + " phrase: " + phrase;
         return new(match, ip, username, category, detected);
     }
 
@@ -310,18 +310,18 @@ public sealed class CustomLogMonitorCollector : ISecurityCollector, IAsyncDispos
             // files rather than stopping the monitor.
             try { list.AddRange(Directory.EnumerateFiles(directory, pattern, monitor.LogRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)); } catch { }
         }
-        var wholePath = ExpandPath(monitor.LogFilePath);
-        if (!string.IsNullOrWhiteSpace(wholePath))
+        var logFilePath = ExpandPath(monitor.LogFilePath);
+        if (!string.IsNullOrWhiteSpace(logFilePath))
         {
             // Wildcards are honoured only in the file-name part and never recurse. Wildcards in
             // the directory part make Directory.Exists fail, and nothing is added.
-            if (wholePath.IndexOfAny(['*', '?']) >= 0)
+            if (logFilePath.IndexOfAny(['*', '?']) >= 0)
             {
-                var dir = Path.GetDirectoryName(wholePath);
-                var filePattern = Path.GetFileName(wholePath);
+                var dir = Path.GetDirectoryName(logFilePath);
+                var filePattern = Path.GetFileName(logFilePath);
                 if (!string.IsNullOrWhiteSpace(dir) && Directory.Exists(dir)) { try { list.AddRange(Directory.EnumerateFiles(dir, filePattern, SearchOption.TopDirectoryOnly)); } catch { } }
             }
-            else if (File.Exists(wholePath)) list.Add(wholePath);
+            else if (File.Exists(logFilePath)) list.Add(logFilePath);
         }
         // Ordinal distinct and ordering give a stable, case-sensitive file order on each pass.
         // That matches the Linux file system and the ordinal offset keys.

@@ -70,13 +70,12 @@ public sealed partial class WebAccessLogCollector
         var match = Regex.Match(line, @"(?<ip>(?:\d{1,3}\.){3}\d{1,3}|[0-9A-Fa-f:]+):(?<port>\d+)\s+\[(?<time>[^\]]+)\]\s+(?<frontend>\S+)\s+(?<backend>[^/\s]+)/(?<server>\S+)\s+(?<timers>\S+)\s+(?<status>\d{3})\s+\S+.*?""(?<method>[A-Z]+)\s+(?<path>\S+)(?:\s+HTTP/[^""]+)?""", RegexOptions.CultureInvariant);
         // The captured address must parse as an IP, which rejects hex-and-colon runs that are not
         // valid IPv6.
-        if (!match.Success || !IPAddress.TryParse(match.Groups["ip"].Value, out _)) return null;
+        if (!match.Success || !IPAddress.TryParse(match.Groups["ip"].Value, out var ip)) return null;
         _ = int.TryParse(match.Groups["status"].Value, out var status);
-        var path = match.Groups["path"].Value;
         // An unparseable timestamp falls back to now, which places the entry in the current 4xx
         // window.
         return new WebEntry(ParseHaProxyTime(match.Groups["time"].Value) ?? DateTimeOffset.UtcNow,
-            IPAddress.Parse(match.Groups["ip"].Value).ToString(), match.Groups["method"].Value, path, status, true,
+            ip.ToString(), match.Groups["method"].Value, match.Groups["path"].Value, status, true,
             match.Groups["frontend"].Value, match.Groups["backend"].Value, match.Groups["server"].Value,
             match.Groups["timers"].Value, null);
     }
@@ -136,11 +135,11 @@ public sealed partial class WebAccessLogCollector
             ["Method"] = e.Method, ["Uri"] = e.Path, ["Status"] = e.Status.ToString(CultureInfo.InvariantCulture),
             ["LogFile"] = file, ["WebSource"] = e.IsHaProxy ? "HAProxy" : "WebAccess"
         };
-        if (!string.IsNullOrWhiteSpace(e.DirectPeer)) metadata["DirectPeer"] = e.DirectPeer!;
-        if (!string.IsNullOrWhiteSpace(e.Frontend)) metadata["HaProxyFrontend"] = e.Frontend!;
-        if (!string.IsNullOrWhiteSpace(e.Backend)) metadata["HaProxyBackend"] = e.Backend!;
-        if (!string.IsNullOrWhiteSpace(e.Server)) metadata["HaProxyServer"] = e.Server!;
-        if (!string.IsNullOrWhiteSpace(e.Timers)) metadata["HaProxyTimers"] = e.Timers!;
+        if (!string.IsNullOrWhiteSpace(e.DirectPeer)) metadata["DirectPeer"] = e.DirectPeer;
+        if (!string.IsNullOrWhiteSpace(e.Frontend)) metadata["HaProxyFrontend"] = e.Frontend;
+        if (!string.IsNullOrWhiteSpace(e.Backend)) metadata["HaProxyBackend"] = e.Backend;
+        if (!string.IsNullOrWhiteSpace(e.Server)) metadata["HaProxyServer"] = e.Server;
+        if (!string.IsNullOrWhiteSpace(e.Timers)) metadata["HaProxyTimers"] = e.Timers;
         return metadata;
     }
     private async Task Emit4xxAnomalyAsync(WebEntry e, string file)
