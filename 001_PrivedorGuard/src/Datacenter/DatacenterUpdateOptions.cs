@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 
-namespace Privedor.Guard.DataCenter;
+namespace Privedor.Guard.Datacenter;
 
 /// <summary>
 /// Configuration for Datacenter update checks (same semantics as Guard standalone <c>config.json</c> "Update" section).

@@ -1,4 +1,4 @@
-namespace Privedor.Guard.DataCenter;
+namespace Privedor.Guard.Datacenter;
 
 /// <summary>
 /// Remote update manifest (same JSON shape as standalone Privedor Guard).

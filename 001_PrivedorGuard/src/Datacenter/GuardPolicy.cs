@@ -1,4 +1,4 @@
-namespace Privedor.Guard.DataCenter;
+namespace Privedor.Guard.Datacenter;
 
 /// <summary>
 /// Mutable settings bag bound by name from JSON, so renaming a property silently drops its stored

@@ -1,7 +1,7 @@
-namespace Privedor.Guard.DataCenter;
+namespace Privedor.Guard.Datacenter;
 
 /// <summary>
-/// Result of a remote Privedor DataCenter update check.
+/// Result of a remote Privedor Datacenter update check.
 /// </summary>
 public sealed record DatacenterUpdateStatus(
     string CurrentVersion,
