@@ -147,7 +147,7 @@ app.Use(async (context, next) =>
                             origin,
                             StringComparison.OrdinalIgnoreCase))
                     {
-                        context.Response.StatusCode = 403;
+                        context.Response.StatusCode = StatusCodes.Status403Forbidden;
                         return;
                     }
                 }
@@ -202,7 +202,7 @@ app.Use(async (context, next) =>
                     attempts.Dequeue();
                 if (attempts.Count >= 10)
                 {
-                    context.Response.StatusCode = 429;
+                    context.Response.StatusCode = StatusCodes.Status429TooManyRequests;
                     context.Response.Headers["Retry-After"] = "60";
                     return;
                 }
@@ -528,8 +528,8 @@ app.MapPost("/api/v1/admin/enrollment-package", (HttpRequest http, DatacenterSto
     var connection = AdvertisedInfo(db);
     // The code object is read back through its JSON form. GetProperty throws unless the serialized
     // names are exactly "enrollmentCode" and "expiresAt".
-    var extensionData =
-        System.Text.Json.JsonSerializer.SerializeToElement<object>(code);
+    var codeJson =
+        System.Text.Json.JsonSerializer.SerializeToElement(code);
     var package = new
     {
         format = "privedor-datacenter-enrollment-v1",
@@ -539,8 +539,8 @@ app.MapPost("/api/v1/admin/enrollment-package", (HttpRequest http, DatacenterSto
         port = connection.Port,
         rootCertificateBase64 = tls.RootCertificateBase64,
         fingerprint = tls.Fingerprint,
-        enrollmentCode = extensionData.GetProperty("enrollmentCode").GetString(),
-        expiresAt = extensionData.GetProperty("expiresAt").GetDateTimeOffset()
+        enrollmentCode = codeJson.GetProperty("enrollmentCode").GetString(),
+        expiresAt = codeJson.GetProperty("expiresAt").GetDateTimeOffset()
     };
     // Returned as a downloadable file rather than inline JSON.
     return Results.File(
