@@ -12,7 +12,7 @@ namespace Privedor.Guard.Core;
 /// - CrushFTP session_*.log files include the remote client IP, protocol, username, request verbs,
 ///   and file action markers needed for CrushArmor-style protection.
 ///
-/// This is intentionally independent of WindowsEventCollector.
+/// This is intentionally independent of the Windows event-log collectors.
 /// It can run with or without Security Event Log access and supports log roots from config.
 /// </summary>
 public sealed class CrushFtpLogCollector : ISecurityCollector, IAsyncDisposable
@@ -55,7 +55,7 @@ public sealed class CrushFtpLogCollector : ISecurityCollector, IAsyncDisposable
     private static readonly Regex PasswordAttemptRegex = new(@"Password attempt\.\s*Username\s*:(?<user>.*)$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex HttpRequestRegex = new(@"(?:READ:\s*\*)?(?<method>GET|POST|HEAD|PUT|DELETE|PATCH|OPTIONS)\s+(?<path>\S+)\s+HTTP/\d(?:\.\d)?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex SessionFileRegex = new(@"session_(?<protocol>[A-Za-z0-9]+)_(?<session>[^.]+)\.log$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Regex HourFolderRegex = new(@"^\d{8}$", RegexOptions.Compiled);
+    private static readonly Regex DayFolderRegex = new(@"^\d{8}$", RegexOptions.Compiled);
 
     private static readonly string[] ConfirmedFailureMarkers =
     {
@@ -193,20 +193,20 @@ public sealed class CrushFtpLogCollector : ISecurityCollector, IAsyncDisposable
     {
         // CrushFTP normally writes to ...\session_logs\YYYYMMDD\session_FTP_USER_IP.log.
         // Some deployments also keep a plain logs directory. Search both.
-        var dayFolders = Array.Empty<string>();
-        try { dayFolders = Directory.GetDirectories(root); } catch { }
+        var subfolders = Array.Empty<string>();
+        try { subfolders = Directory.GetDirectories(root); } catch { }
 
         // Only the 8 newest eight-digit folders are scanned; the names sort lexically, which for
         // YYYYMMDD is date order.
-        var hourFolders = dayFolders
-            .Where(d => HourFolderRegex.IsMatch(Path.GetFileName(d)))
+        var dayFolders = subfolders
+            .Where(d => DayFolderRegex.IsMatch(Path.GetFileName(d)))
             .OrderByDescending(Path.GetFileName)
             .Take(8)
             .ToArray();
 
-        if (hourFolders.Length > 0)
+        if (dayFolders.Length > 0)
         {
-            foreach (var day in hourFolders)
+            foreach (var day in dayFolders)
             {
                 var files = Array.Empty<string>();
                 try { files = Directory.GetFiles(day, "session_*.log", SearchOption.TopDirectoryOnly); } catch { }
@@ -223,13 +223,13 @@ public sealed class CrushFtpLogCollector : ISecurityCollector, IAsyncDisposable
 
             var candidates = Array.Empty<string>();
             try { candidates = Directory.GetDirectories(candidate); } catch { }
-            var today = candidates
-                .Where(d => HourFolderRegex.IsMatch(Path.GetFileName(d)))
+            var recentDayFolders = candidates
+                .Where(d => DayFolderRegex.IsMatch(Path.GetFileName(d)))
                 .OrderByDescending(Path.GetFileName)
                 .Take(8)
                 .ToArray();
 
-            foreach (var day in today)
+            foreach (var day in recentDayFolders)
             {
                 var files = Array.Empty<string>();
                 try { files = Directory.GetFiles(day, "session_*.log", SearchOption.TopDirectoryOnly); } catch { }

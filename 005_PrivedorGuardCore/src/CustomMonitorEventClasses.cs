@@ -77,12 +77,12 @@ public static class CustomMonitorEventClasses
     /// </summary>
     static void UpsertAlias(CustomMonitorDefinition m, string key, string regex, List<int>? ids, string category, string severity, bool email, string legacySample)
     {
-        var c = m.EventClasses!.FirstOrDefault(x => string.Equals(x.Key, key, StringComparison.OrdinalIgnoreCase)
+        var c = m.EventClasses.FirstOrDefault(x => string.Equals(x.Key, key, StringComparison.OrdinalIgnoreCase)
             || string.Equals(x.Key, "authentication_" + key, StringComparison.OrdinalIgnoreCase));
         if (c == null)
         {
             c = new CustomMonitorEventClass { Key = key };
-            m.EventClasses!.Add(c);
+            m.EventClasses.Add(c);
         }
         c.MatchRegex = regex ?? "";
         c.EventIds = (ids ?? new List<int>()).ToList();

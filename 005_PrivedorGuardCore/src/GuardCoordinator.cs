@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using Privedor.Guard.Transport;
 
 namespace Privedor.Guard.Core;
 
@@ -32,8 +33,8 @@ public sealed class GuardCoordinator
             Record(new GuardEvent(evidence, GuardDecision.Observe, 0, "Successful authentication learned as safe-list evidence.", "None"));
             return;
         }
-        var normalizedIp = IpPolicy.Normalize(evidence.SourceIp);
-        var activeBlock = _store.GetBlocks(true).FirstOrDefault(x => string.Equals(x.IpAddress, normalizedIp, StringComparison.OrdinalIgnoreCase));
+        var ip = IpPolicy.Normalize(evidence.SourceIp);
+        var activeBlock = _store.GetBlocks(true).FirstOrDefault(x => string.Equals(x.IpAddress, ip, StringComparison.OrdinalIgnoreCase));
         if (activeBlock is not null)
         {
             if (IsWebEvidence(evidence) && (_options.TrustedCrawlers?.Enabled ?? true) &&
@@ -45,7 +46,7 @@ public sealed class GuardCoordinator
                 {
                     try
                     {
-                        await _blockProvider.UnblockAsync(normalizedIp, cancellationToken);
+                        await _blockProvider.UnblockAsync(ip, cancellationToken);
                         _store.UpsertBlock(activeBlock with { Active = false, ExpiresAt = DateTimeOffset.UtcNow });
                         Record(new GuardEvent(evidence, GuardDecision.Observe, 0,
                             "Verified search crawler: " + crawler.ReverseDns +
@@ -144,7 +145,6 @@ public sealed class GuardCoordinator
             Record(result with { Enforcement = "NOT BLOCKED — " + _license.BlockingDenialReason });
             return;
         }
-        var ip = normalizedIp;
         var existing = _store.GetBlocks(true).FirstOrDefault(x => string.Equals(x.IpAddress, ip, StringComparison.OrdinalIgnoreCase));
         if (existing is not null)
         {
@@ -176,7 +176,7 @@ public sealed class GuardCoordinator
                 ? $"{result.Reason} Repeat-offender policy escalated occurrence {occurrence} to a permanent block."
                 : result.Reason;
             var expiresAt = permanent ? (DateTimeOffset?)null : now.AddMinutes(_options.BlockMinutes);
-            var description = Privedor.Guard.Transport.FirewallDescription.Build(enforcementReason, evidence.Collector, evidence.Protocol, evidence.Username, evidence.Summary, expiresAt);
+            var description = FirewallDescription.Build(enforcementReason, evidence.Collector, evidence.Protocol, evidence.Username, evidence.Summary, expiresAt);
             await _blockProvider.BlockAsync(ip, description, cancellationToken);
             _store.UpsertOffender(new GuardOffender(ip, occurrence, insideLookback ? previous!.FirstBlockedAt : now, now));
             _store.UpsertBlock(new GuardBlock(ip, now, expiresAt, enforcementReason, evidence.Collector, true, permanent, occurrence, description));
@@ -241,7 +241,7 @@ public sealed class GuardCoordinator
         ip = IpPolicy.Normalize(ip);
         if (!IpPolicy.IsValid(ip)) throw new ArgumentException("Invalid IP address.");
         if (IpPolicy.IsAllowed(ip, _options.AllowList) || IsSafeListed(ip)) throw new InvalidOperationException("The address is allow-listed or trusted by the learned safe list.");
-        await _blockProvider.BlockAsync(ip, Privedor.Guard.Transport.FirewallDescription.Build(reason, "Manual", "", "", "", null), cancellationToken);
+        await _blockProvider.BlockAsync(ip, FirewallDescription.Build(reason, "Manual", "", "", "", null), cancellationToken);
         _store.UpsertBlock(new GuardBlock(ip, DateTimeOffset.UtcNow, null, reason, "Manual", true, true, 1));
     }
     public async Task ManualUnblockAsync(string ip, bool? clearOffenderHistory = null, CancellationToken cancellationToken = default)
@@ -298,7 +298,7 @@ public sealed class GuardCoordinator
             }
             try
             {
-                var desc = Privedor.Guard.Transport.FirewallDescription.Build("Datacenter shared permanent blacklist", "Datacenter", "", "", "", null);
+                var desc = FirewallDescription.Build("Datacenter shared permanent blacklist", "Datacenter", "", "", "", null);
                 await _blockProvider.BlockAsync(ip, desc, cancellationToken);
                 _store.UpsertBlock(new GuardBlock(ip, DateTimeOffset.UtcNow, null,
                     "Datacenter shared permanent blacklist", "DatacenterSharedBlacklist", true, true, 1));

@@ -47,11 +47,11 @@ public static class HttpRequestNormalizer
                 var eq = part.IndexOf('=');
                 var rawName = eq >= 0 ? part[..eq] : part;
                 var rawValue = eq >= 0 ? part[(eq + 1)..] : string.Empty;
-                var name = DecodeComponent(rawName, true, out var npass);
-                var value = DecodeComponent(rawValue, true, out var vpass);
+                var name = DecodeComponent(rawName, true, out var namePasses);
+                var value = DecodeComponent(rawValue, true, out var valuePasses);
                 // The pass count reported is the highest reached by any single component, not a
                 // sum.
-                decodePasses = Math.Max(decodePasses, Math.Max(npass, vpass));
+                decodePasses = Math.Max(decodePasses, Math.Max(namePasses, valuePasses));
                 parameters.Add(new HttpQueryParameter(name, value, ordinal++));
             }
         }

@@ -106,10 +106,10 @@ public sealed class JsonGuardStore : IGuardStore, IDisposable
                         .OrderByDescending(x => x.Decision)
                         .ThenByDescending(x => x.Score)
                         .First();
-                    var post = ordered.Count(x => x.PostBlockObservation);
+                    var postBlockAttempts = ordered.Count(x => x.PostBlockObservation);
                     // Min over an empty sequence of a nullable value returns null rather than
-                    // throwing, so groups with no post-block observations get a null window.
-                    var window = ordered.Where(x => x.PostBlockObservation).Min(x => x.ActiveBlockSince);
+                    // throwing, so groups with no post-block observations get a null ActiveBlockSince.
+                    var activeBlockSince = ordered.Where(x => x.PostBlockObservation).Min(x => x.ActiveBlockSince);
                     return new GuardIncident(
                         representative.Evidence.SourceIp,
                         representative.Evidence.Collector,
@@ -123,8 +123,8 @@ public sealed class JsonGuardStore : IGuardStore, IDisposable
                         representative.Enforcement,
                         representative.Reason,
                         ordered,
-                        post,
-                        window
+                        postBlockAttempts,
+                        activeBlockSince
                     );
                 })
                 .OrderByDescending(x => x.LastSeen)
@@ -167,7 +167,7 @@ public sealed class JsonGuardStore : IGuardStore, IDisposable
     {
         try
         {
-            var line = System.Text.Json.JsonSerializer.Serialize(new { occurredAt = DateTimeOffset.UtcNow, type, payload });
+            var line = JsonSerializer.Serialize(new { occurredAt = DateTimeOffset.UtcNow, type, payload });
             // The audit file name uses the UTC date, so audit files roll over at UTC midnight.
             File.AppendAllText(Path.Combine(_auditDirectory, $"guard-audit-{DateTime.UtcNow:yyyyMMdd}.jsonl"), line + Environment.NewLine);
         }

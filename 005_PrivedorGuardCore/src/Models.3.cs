@@ -227,7 +227,7 @@ public sealed class IisProtectionOptions
     public List<string> DangerousProbePatterns { get; set; } = CreateDefaultDangerousProbePatterns();
     public List<string> ImmediateBlockProbePatterns { get; set; } = CreateDefaultImmediateBlockProbePatterns();
 
-    // 4xx anomaly spin-out
+    // 4xx anomaly detection
     public bool Enable4xxAnomalyDetection { get; set; } = true;
     /// <summary>
     /// A burst is counted within this window and must reach both FourXxMinRequests and
@@ -352,7 +352,7 @@ public static class HttpProtectionMatcher
         var candidates = new[] { raw, normalizedPath }.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         // This flag gates both the immediate-block result and the Critical rating for
         // high-confidence traversal.
-        var mutatingImmediateBlocks = options.EnableImmediateProbeBlocking
+        var immediateBlocking = options.EnableImmediateProbeBlocking
             && !string.Equals(options.WebProtectionProfile, "MonitorOnly", StringComparison.OrdinalIgnoreCase);
 
         // Semantic path traversal classification runs before pattern matching.
@@ -364,8 +364,8 @@ public static class HttpProtectionMatcher
             return new HttpProbeMatch(
                 "semantic:http-path-traversal",
                 normalizedPath,
-                mutatingImmediateBlocks,
-                mutatingImmediateBlocks ? EvidenceSeverity.Critical : EvidenceSeverity.High,
+                immediateBlocking,
+                immediateBlocking ? EvidenceSeverity.Critical : EvidenceSeverity.High,
                 "PathTraversal");
         }
         // Contextual traversal is rated Medium and never blocks, whatever the profile.
@@ -386,7 +386,7 @@ public static class HttpProtectionMatcher
             : options.ImmediateBlockProbePatterns;
         // When immediate blocking is off, or under MonitorOnly, this step is skipped and
         // immediate-only patterns can still be reported through the dangerous list.
-        var immediatePattern = mutatingImmediateBlocks
+        var immediatePattern = immediateBlocking
             ? activePatterns.FirstOrDefault(p => candidates.Any(c => Wildcard(c, p)))
             : null;
         if (immediatePattern is not null)

@@ -74,9 +74,9 @@ public static class CustomMonitorLocalization
 
         // A variant only overrides fields it actually sets, so a blank or whitespace regex or name
         // keeps the base value instead of clearing it.
-        if (!string.IsNullOrWhiteSpace(variant.MatchRegex)) resolved.MatchRegex = variant.MatchRegex!;
-        if (!string.IsNullOrWhiteSpace(variant.UsernameRegex)) resolved.UsernameRegex = variant.UsernameRegex!;
-        if (!string.IsNullOrWhiteSpace(variant.Name)) resolved.Name = variant.Name!;
+        if (!string.IsNullOrWhiteSpace(variant.MatchRegex)) resolved.MatchRegex = variant.MatchRegex;
+        if (!string.IsNullOrWhiteSpace(variant.UsernameRegex)) resolved.UsernameRegex = variant.UsernameRegex;
+        if (!string.IsNullOrWhiteSpace(variant.Name)) resolved.Name = variant.Name;
         return resolved;
     }
 

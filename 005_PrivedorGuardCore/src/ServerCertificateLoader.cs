@@ -31,7 +31,7 @@ public static class ServerCertificateLoader
             // Spaces are stripped so a thumbprint pasted with spacing still matches; the
             // comparison ignores case as well.
             var thumb = options.Thumbprint.Replace(" ", "").ToUpperInvariant();
-            var cert = store.Certificates.Cast<X509Certificate2>().FirstOrDefault(x => (x.Thumbprint ?? "").Replace(" ", "").Equals(thumb, StringComparison.OrdinalIgnoreCase));
+            var cert = store.Certificates.FirstOrDefault(x => (x.Thumbprint ?? "").Replace(" ", "").Equals(thumb, StringComparison.OrdinalIgnoreCase));
             if (cert is null) throw new InvalidOperationException("TLS certificate thumbprint was not found in the configured Windows certificate store.");
             // A certificate without a reachable private key cannot serve TLS, so it is rejected
             // here rather than at the first handshake.

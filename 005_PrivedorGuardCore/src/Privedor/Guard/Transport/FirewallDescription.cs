@@ -40,14 +40,14 @@ public static class FirewallDescription
         var expiryPart=expiresAt.HasValue
             ? "Scheduled unblock UTC: "+expiresAt.Value.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss")+" (Guard must be running)"
             : "Permanent: manual unblock required";
-        var encoded="Privedor Guard | "+expiryPart+" | Reason: "+Safe(reason,240);
-        if(!string.IsNullOrWhiteSpace(collector)) encoded+=" | Source: "+Safe(collector,80);
-        if(!string.IsNullOrWhiteSpace(username)) encoded+=" | Username: "+Safe(username,100);
+        var description="Privedor Guard | "+expiryPart+" | Reason: "+Safe(reason,240);
+        if(!string.IsNullOrWhiteSpace(collector)) description+=" | Source: "+Safe(collector,80);
+        if(!string.IsNullOrWhiteSpace(username)) description+=" | Username: "+Safe(username,100);
         // The HTTP message is added only when the protocol names http and a message exists.
         if(!string.IsNullOrWhiteSpace(protocol)
             && protocol.IndexOf("http",StringComparison.OrdinalIgnoreCase)>=0
-            && !string.IsNullOrWhiteSpace(message)) encoded+=" | HTTP message: "+Safe(message,300);
+            && !string.IsNullOrWhiteSpace(message)) description+=" | HTTP message: "+Safe(message,300);
         // The whole description is capped at 950 characters, ending in "..." when cut.
-        return encoded.Length>950 ? encoded[..947]+"..." : encoded;
+        return description.Length>950 ? description[..947]+"..." : description;
     }
 }
