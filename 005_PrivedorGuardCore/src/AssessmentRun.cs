@@ -3,6 +3,20 @@ using System.Collections.Generic;
 
 namespace Privedor.Guard.Core;
 
+public enum AssessmentRunStatus
+{
+    Queued,
+    Running,
+    Completed,
+    CompletedWithFindings,
+    Failed,
+    Cancelled,
+    /// <summary>
+    /// TimedOut is kept apart from Failed and Cancelled.
+    /// </summary>
+    TimedOut
+}
+
 public sealed record AssessmentModuleResult(string Module, string Status, double Seconds, string Note, string JsonValue);
 
 /// <summary>
