@@ -9,7 +9,7 @@ using Xunit;
 namespace Privedor.Guard.Datacenter.Tests;
 
 /// <summary>
-/// Jobs D3–D13 against one running Datacenter (tests of a class run one after another).
+/// The admin and agent API against one running Datacenter (tests of a class run one after another).
 /// </summary>
 public sealed class DatacenterApiTests(DatacenterFixture fixture) : IClassFixture<DatacenterFixture>
 {
