@@ -146,9 +146,9 @@ public sealed class IisRdWebCollector : ISecurityCollector, IAsyncDisposable
         HashSet<string> files = new(StringComparer.OrdinalIgnoreCase);
         foreach (string root in _resolvedRoots.ToArray())
         {
-            string[] roots;
-            try { roots = Directory.EnumerateFiles(root, "*.log", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).Where(x => File.GetLastWriteTimeUtc(x) > DateTime.UtcNow.AddDays(-2)).ToArray(); } catch { continue; }
-            foreach (string file in roots)
+            string[] recentLogs;
+            try { recentLogs = Directory.EnumerateFiles(root, "*.log", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).Where(x => File.GetLastWriteTimeUtc(x) > DateTime.UtcNow.AddDays(-2)).ToArray(); } catch { continue; }
+            foreach (string file in recentLogs)
             {
                 files.Add(file);
                 FileInfo info = new(file);
@@ -282,8 +282,7 @@ public sealed class IisRdWebCollector : ISecurityCollector, IAsyncDisposable
         Dictionary<int, int> statusCounts;
         string statusSummary;
 
-        DateTimeOffset now = e.Time;
-        DateTimeOffset cutoff = now.AddSeconds(-windowSeconds);
+        DateTimeOffset cutoff = e.Time.AddSeconds(-windowSeconds);
         lock (_fourXxSync)
         {
             if (!_fourXxWindows.TryGetValue(e.ClientIp, out Queue<IisEntry>? window))
@@ -366,8 +365,7 @@ public sealed class IisRdWebCollector : ISecurityCollector, IAsyncDisposable
         if (!m.Success || !IPAddress.TryParse(m.Groups["ip"].Value, out _)) return null;
         if (!DateTimeOffset.TryParseExact(m.Groups["time"].Value, "dd/MMM/yyyy:HH:mm:ss zzz", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTimeOffset timestamp)) return null;
         int.TryParse(m.Groups["status"].Value, out int code);
-        string requestPath = m.Groups["path"].Value;
-        return new(timestamp, m.Groups["method"].Value, requestPath, m.Groups["ip"].Value, m.Groups["ref"].Value, code, file);
+        return new(timestamp, m.Groups["method"].Value, m.Groups["path"].Value, m.Groups["ip"].Value, m.Groups["ref"].Value, code, file);
     }
 
     private sealed class IisEntry(DateTimeOffset time, string method, string path, string clientIp, string referrer, int status, string? sourceFile)
@@ -389,7 +387,7 @@ public sealed class IisRdWebCollector : ISecurityCollector, IAsyncDisposable
         }
         private static IEnumerable<string> DiscoverServiceRoots()
         {
-            HashSet<string> roots = new(StringComparer.OrdinalIgnoreCase); try { using RegistryKey? services = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services"); if (services is not null) foreach (string name in services.GetSubKeyNames()) { using RegistryKey? key = services.OpenSubKey(name); if (key?.GetValue("ImagePath") is not string image || (!image.Contains("httpd", StringComparison.OrdinalIgnoreCase) && !image.Contains("nginx", StringComparison.OrdinalIgnoreCase) && !image.Contains("tomcat", StringComparison.OrdinalIgnoreCase) && !image.Contains("wildfly", StringComparison.OrdinalIgnoreCase) && !image.Contains("jboss", StringComparison.OrdinalIgnoreCase))) continue; string command = Environment.ExpandEnvironmentVariables(image.Trim()); string? executable = Path.GetDirectoryName(command.StartsWith('"') ? command.TrimStart('"').Split('"')[0] : command.Split(' ')[0]); if (!string.IsNullOrWhiteSpace(executable)) { roots.Add(executable); string? parent = Directory.GetParent(executable)?.FullName; if (parent is not null) roots.Add(parent); } } } catch { } foreach (string candidate in new[] { @"C:\Apache24", @"C:\nginx", @"C:\Tomcat", @"C:\wildfly", @"C:\Program Files\Apache Software Foundation" }) if (Directory.Exists(candidate)) roots.Add(candidate); return roots;
+            HashSet<string> roots = new(StringComparer.OrdinalIgnoreCase); try { using RegistryKey? services = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services"); if (services is not null) foreach (string name in services.GetSubKeyNames()) { using RegistryKey? key = services.OpenSubKey(name); if (key?.GetValue("ImagePath") is not string image || (!image.Contains("httpd", StringComparison.OrdinalIgnoreCase) && !image.Contains("nginx", StringComparison.OrdinalIgnoreCase) && !image.Contains("tomcat", StringComparison.OrdinalIgnoreCase) && !image.Contains("wildfly", StringComparison.OrdinalIgnoreCase) && !image.Contains("jboss", StringComparison.OrdinalIgnoreCase))) continue; string command = Environment.ExpandEnvironmentVariables(image.Trim()); string? executableDirectory = Path.GetDirectoryName(command.StartsWith('"') ? command.TrimStart('"').Split('"')[0] : command.Split(' ')[0]); if (!string.IsNullOrWhiteSpace(executableDirectory)) { roots.Add(executableDirectory); string? parent = Directory.GetParent(executableDirectory)?.FullName; if (parent is not null) roots.Add(parent); } } } catch { } foreach (string candidate in new[] { @"C:\Apache24", @"C:\nginx", @"C:\Tomcat", @"C:\wildfly", @"C:\Program Files\Apache Software Foundation" }) if (Directory.Exists(candidate)) roots.Add(candidate); return roots;
         }
         private static void ParseDirectives(string root, string[] configNames, string[] directives, Action<string?> add)
         {

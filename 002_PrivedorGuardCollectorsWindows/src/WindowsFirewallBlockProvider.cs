@@ -42,8 +42,8 @@ public sealed class WindowsFirewallBlockProvider : IBlockProvider, IPreemptiveBl
                 string? name = raw.Split('|', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(x => x.StartsWith("Name=", StringComparison.OrdinalIgnoreCase));
                 if (name is null) continue;
                 string value = name[5..];
-                if (value.StartsWith("Privedor Guard " + "Block " , StringComparison.OrdinalIgnoreCase)
-                    && IPAddress.TryParse(value[(("Privedor Guard " + "Block " ).Length)..].Trim(), out IPAddress? ip))
+                if (value.StartsWith("Privedor Guard Block ", StringComparison.OrdinalIgnoreCase)
+                    && IPAddress.TryParse(value["Privedor Guard Block ".Length..].Trim(), out IPAddress? ip))
                     found.Add(ip.ToString());
             }
         }
@@ -192,16 +192,16 @@ public sealed class WindowsFirewallBlockProvider : IBlockProvider, IPreemptiveBl
             rule = Activator.CreateInstance(ruleType)
                 ?? throw new InvalidOperationException("Unable to create Windows Firewall rule object.");
             // NET_FW_RULE_DIR_IN=1, NET_FW_ACTION_BLOCK=0, NET_FW_IP_PROTOCOL_ANY=256.
-            dynamic add = rule;
-            add.Name = name;
-            add.Description = "Privedor Guard managed blocklist; per-IP reason/provenance is retained in Guard state";
-            add.Protocol = 256;
-            add.Direction = 1;
-            add.Action = 0;
-            add.Enabled = true;
-            add.Profiles = int.MaxValue;
-            add.RemoteAddresses = remoteAddresses;
-            ((dynamic)policy).Rules.Add(add);
+            dynamic newRule = rule;
+            newRule.Name = name;
+            newRule.Description = "Privedor Guard managed blocklist; per-IP reason/provenance is retained in Guard state";
+            newRule.Protocol = 256;
+            newRule.Direction = 1;
+            newRule.Action = 0;
+            newRule.Enabled = true;
+            newRule.Profiles = int.MaxValue;
+            newRule.RemoteAddresses = remoteAddresses;
+            ((dynamic)policy).Rules.Add(newRule);
         }
         finally
         {
@@ -231,7 +231,7 @@ public sealed class WindowsFirewallBlockProvider : IBlockProvider, IPreemptiveBl
     private static string PreviousManagedRuleName(AddressFamily family, int shard, int chunk)
         => $"{PreviousManagedRulePrefix}{(family == AddressFamily.InterNetwork ? "IPv4" : "IPv6")} S{shard:D3} C{chunk:D2}";
 
-    private static string LegacyRuleName(string ip) => "Privedor Guard " + "Block " + ip;
+    private static string LegacyRuleName(string ip) => "Privedor Guard Block " + ip;
 
     private static IPAddress Parse(string value) =>
         IPAddress.TryParse(value, out IPAddress? ip) ? ip : throw new ArgumentException("Invalid IP address.");
