@@ -18,6 +18,7 @@ public sealed class WindowsFirewallBlockProvider : IBlockProvider, IPreemptiveBl
     // inherited by the dense managed-rule range; an explicit idempotent cleanup
     // removes them on a bounded reconcile after upgrade.
     private const string PreviousManagedRulePrefix = "Privedor Guard Managed ";
+    private const string LegacyRulePrefix = "Privedor Guard Block ";
     private const int AddressesPerRule = 8_000;
     private const int MaxManagedRulesPerFamily = 512;
     private readonly SemaphoreSlim _sync = new(1, 1);
@@ -42,8 +43,8 @@ public sealed class WindowsFirewallBlockProvider : IBlockProvider, IPreemptiveBl
                 string? name = raw.Split('|', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(x => x.StartsWith("Name=", StringComparison.OrdinalIgnoreCase));
                 if (name is null) continue;
                 string value = name[5..];
-                if (value.StartsWith("Privedor Guard Block ", StringComparison.OrdinalIgnoreCase)
-                    && IPAddress.TryParse(value["Privedor Guard Block ".Length..].Trim(), out IPAddress? ip))
+                if (value.StartsWith(LegacyRulePrefix, StringComparison.OrdinalIgnoreCase)
+                    && IPAddress.TryParse(value[LegacyRulePrefix.Length..].Trim(), out IPAddress? ip))
                     found.Add(ip.ToString());
             }
         }
@@ -231,7 +232,7 @@ public sealed class WindowsFirewallBlockProvider : IBlockProvider, IPreemptiveBl
     private static string PreviousManagedRuleName(AddressFamily family, int shard, int chunk)
         => $"{PreviousManagedRulePrefix}{(family == AddressFamily.InterNetwork ? "IPv4" : "IPv6")} S{shard:D3} C{chunk:D2}";
 
-    private static string LegacyRuleName(string ip) => "Privedor Guard Block " + ip;
+    private static string LegacyRuleName(string ip) => LegacyRulePrefix + ip;
 
     private static IPAddress Parse(string value) =>
         IPAddress.TryParse(value, out IPAddress? ip) ? ip : throw new ArgumentException("Invalid IP address.");
