@@ -6,4 +6,5 @@ cd "$(dirname "$0")/.."
 dotnet build PrivedorGuard.sln
 dotnet test PrivedorGuard.sln --no-build
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-timeout 300 xvfb-run -a mono "$runner" tests/Privedor.Guard.ControlCenter.Tests/bin/Debug/net48/Privedor.Guard.ControlCenter.Tests.dll
+# -ac: the throwaway display takes clients without an auth cookie; -e shows what Xvfb and xauth report.
+timeout 300 xvfb-run -a -e /dev/stderr -s "-ac -screen 0 1280x1024x24" mono "$runner" tests/Privedor.Guard.ControlCenter.Tests/bin/Debug/net48/Privedor.Guard.ControlCenter.Tests.dll
